@@ -1,0 +1,7 @@
+using ReactiveUI;
+
+namespace PelraLio.ViewModels;
+
+public class ViewModelBase : ReactiveObject
+{
+}
