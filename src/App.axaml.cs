@@ -69,9 +69,6 @@ namespace PelraLio;
                 // Configurar serviços da aplicação
                 ConfigureServices();
                 
-                // Remover validação de dados do Avalonia
-                DisableAvaloniaDataAnnotationValidation();
-                
                 // Inicializar base de dados
                 InitializeDatabase();
 
@@ -550,17 +547,6 @@ namespace PelraLio;
         File.WriteAllText(filePath, newPassword);
 
         Log.Warning("Senha padrão do admin substituída. Nova senha em {Path}", filePath);
-    }
-
-    private void DisableAvaloniaDataAnnotationValidation()
-    {
-        var dataValidators = BindingPlugins.DataValidators.OfType<DataAnnotationsValidationPlugin>().ToArray();
-        foreach (var plugin in dataValidators)
-        {
-            BindingPlugins.DataValidators.Remove(plugin);
-        }
-        
-        Log.Debug("Removidos {Count} validadores de DataAnnotations", dataValidators.Length);
     }
 
     private void OnUnhandledException(object? sender, UnhandledExceptionEventArgs args)

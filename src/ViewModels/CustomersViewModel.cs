@@ -488,16 +488,16 @@ public class CustomersViewModel : ViewModelBase, IResettableView
         if (owner == null)
             return false;
 
-        var dialog = new ContentDialog
+        var dialog = new FAContentDialog
         {
             Title = title,
             Content = message,
             PrimaryButtonText = "Excluir",
             CloseButtonText = "Cancelar",
-            DefaultButton = ContentDialogButton.Close
+            DefaultButton = FAContentDialogButton.Close
         };
 
-        return await dialog.ShowAsync(owner) == ContentDialogResult.Primary;
+        return await dialog.ShowAsync(owner) == FAContentDialogResult.Primary;
     }
     
     private static IEnumerable<Customer> GetSampleData()

@@ -226,28 +226,28 @@ public class MainWindowViewModel : ViewModelBase
         MenuItems.Add(new NavMenuItem
         {
             Name = "Início",
-            IconSymbol = Symbol.Home,
+            IconSymbol = FASymbol.Home,
             TargetPage = homeVm
         });
 
         MenuItems.Add(new NavMenuItem
         {
             Name = "Ordens",
-            IconSymbol = Symbol.BookInformation,
+            IconSymbol = FASymbol.Library,
             TargetPage = ordersVm
         });
 
         MenuItems.Add(new NavMenuItem
         {
             Name = "Orçamentos",
-            IconSymbol = Symbol.Receipt,
+            IconSymbol = FASymbol.Calculator,
             TargetPage = budgetsVm
         });
 
         MenuItems.Add(new NavMenuItem
         {
             Name = "Clientes",
-            IconSymbol = Symbol.People,
+            IconSymbol = FASymbol.People,
             TargetPage = customersVm
         });
 
@@ -255,14 +255,14 @@ public class MainWindowViewModel : ViewModelBase
         MenuItems.Add(new NavMenuItem
         {
             Name = "Películas",
-            IconSymbol = Symbol.CellPhone,
+            IconSymbol = FASymbol.CellPhone,
             TargetPage = screenProtectorsVm
         });
 
         MenuItems.Add(new NavMenuItem
         {
             Name = "Relatórios",
-            IconSymbol = Symbol.DocumentText,
+            IconSymbol = FASymbol.Document,
             TargetPage = reportsVm
         });
 
@@ -270,7 +270,7 @@ public class MainWindowViewModel : ViewModelBase
         FooterMenuItems.Add(new NavMenuItem
         {
             Name = "Configurações",
-            IconSymbol = Symbol.Setting,
+            IconSymbol = FASymbol.Setting,
             TargetPage = settingsVm
         });
 

@@ -9,7 +9,7 @@ namespace PelraLio.ViewModels;
 public class NavMenuItem : ViewModelBase
 {
     public string Name { get; init; } = string.Empty;
-    public Symbol IconSymbol { get; init; } = Symbol.Home;
+    public FASymbol IconSymbol { get; init; } = FASymbol.Home;
     public ViewModelBase? TargetPage { get; set; }
     public object? Tag { get; init; }
     public ObservableCollection<NavMenuItem> SubItems { get; init; } = [];

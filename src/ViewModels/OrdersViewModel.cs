@@ -398,15 +398,15 @@ public class OrdersViewModel : ViewModelBase, IResettableView
             _ => order.Status.ToString()
         };
 
-        var dialog = new ContentDialog
+        var dialog = new FAContentDialog
         {
             Title = "Notificar cliente por WhatsApp",
             Content = $"O status da OS nº {order.OrderNumber} mudou para \"{statusLabel}\".\nDeseja notificar {order.CustomerName} por WhatsApp?",
             PrimaryButtonText = "Enviar WhatsApp",
             CloseButtonText = "Não",
-            DefaultButton = ContentDialogButton.Primary
+            DefaultButton = FAContentDialogButton.Primary
         };
-        return await dialog.ShowAsync(win) == ContentDialogResult.Primary;
+        return await dialog.ShowAsync(win) == FAContentDialogResult.Primary;
     }
 
     private static async Task<bool> AskGeneratePdfAsync(ServiceOrder order)
@@ -415,15 +415,15 @@ public class OrdersViewModel : ViewModelBase, IResettableView
         var win = lt.MainWindow;
         if (win == null) return false;
 
-        var dialog = new ContentDialog
+        var dialog = new FAContentDialog
         {
             Title = "Imprimir documentos",
             Content = $"Gerar os dois PDFs (termo de garantia e ordem de serviço, OS nº {order.OrderNumber}) e abrir a ordem de serviço?",
             PrimaryButtonText = "Gerar e abrir OS",
             CloseButtonText = "Agora não",
-            DefaultButton = ContentDialogButton.Primary
+            DefaultButton = FAContentDialogButton.Primary
         };
-        return await dialog.ShowAsync(win) == ContentDialogResult.Primary;
+        return await dialog.ShowAsync(win) == FAContentDialogResult.Primary;
     }
 
     public async Task ViewOrderAsync(ServiceOrder order)

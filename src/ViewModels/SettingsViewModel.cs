@@ -244,15 +244,15 @@ InitAccentColors();
         if (Avalonia.Application.Current?.ApplicationLifetime is not Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime desktop ||
             desktop.MainWindow is not { } owner)
             return;
-        var confirmed = await new FluentAvalonia.UI.Controls.ContentDialog
+        var confirmed = await new FluentAvalonia.UI.Controls.FAContentDialog
         {
             Title = "Instalar atualização",
             Content = "O programa será fechado e o instalador vai substituir apenas os arquivos do aplicativo. Ordens, clientes, fotos e configurações não são apagados.",
             PrimaryButtonText = "Instalar",
             CloseButtonText = "Agora não",
-            DefaultButton = FluentAvalonia.UI.Controls.ContentDialogButton.Primary,
+            DefaultButton = FluentAvalonia.UI.Controls.FAContentDialogButton.Primary,
         }.ShowAsync(owner);
-        if (confirmed != FluentAvalonia.UI.Controls.ContentDialogResult.Primary) return;
+        if (confirmed != FluentAvalonia.UI.Controls.FAContentDialogResult.Primary) return;
 
         IsCheckingUpdate = true;
         UpdateStatus = "Baixando o instalador...";

@@ -28,24 +28,24 @@ public partial class BudgetsView : UserControl
                 Margin = new Thickness(4, 0, 4, 0)
             };
 
-            panel.Children.Add(CreateActionButton("EditBudgetCommand", "Editar", Symbol.Edit, null));
-            panel.Children.Add(CreateActionButton("OpenPdfCommand", "Ver PDF", Symbol.OpenFile, null));
-            panel.Children.Add(CreateActionButton("PrintPdfCommand", "Imprimir", Symbol.Print, null));
-            panel.Children.Add(CreateActionButton("SendWhatsAppCommand", "Enviar WhatsApp", Symbol.Send,
+            panel.Children.Add(CreateActionButton("EditBudgetCommand", "Editar", FASymbol.Edit, null));
+            panel.Children.Add(CreateActionButton("OpenPdfCommand", "Ver PDF", FASymbol.OpenFile, null));
+            panel.Children.Add(CreateActionButton("PrintPdfCommand", "Imprimir", FASymbol.Print, null));
+            panel.Children.Add(CreateActionButton("SendWhatsAppCommand", "Enviar WhatsApp", FASymbol.Send,
                 new ImmutableSolidColorBrush(Color.FromUInt32(0xFF25D366))));
-            panel.Children.Add(CreateActionButton("ConvertToOrderCommand", "Converter em OS", Symbol.Accept, null));
-            panel.Children.Add(CreateActionButton("DeleteBudgetCommand", "Excluir", Symbol.Delete,
+            panel.Children.Add(CreateActionButton("ConvertToOrderCommand", "Converter em OS", FASymbol.Accept, null));
+            panel.Children.Add(CreateActionButton("DeleteBudgetCommand", "Excluir", FASymbol.Delete,
                 new ImmutableSolidColorBrush(Color.FromUInt32(0xFFC42B1C))));
 
             return panel;
         }
 
-        private static Button CreateActionButton(string commandName, string tip, Symbol symbol, IBrush? foreground)
+        private static Button CreateActionButton(string commandName, string tip, FASymbol symbol, IBrush? foreground)
         {
             var button = new Button
             {
                 Padding = new Thickness(6, 6, 6, 6),
-                Content = new SymbolIcon
+                Content = new FASymbolIcon
                 {
                     Symbol = symbol,
                     FontSize = 14

@@ -4,8 +4,8 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using PelraLio.Converters;
-using Symbol = FluentAvalonia.UI.Controls.Symbol;
-using SymbolIcon = FluentAvalonia.UI.Controls.SymbolIcon;
+using Symbol = FluentAvalonia.UI.Controls.FASymbol;
+using SymbolIcon = FluentAvalonia.UI.Controls.FASymbolIcon;
 
 namespace PelraLio.Views;
 

@@ -12,7 +12,7 @@ using System;
 
 namespace PelraLio.Views;
 
-public partial class MainWindow : AppWindow
+public partial class MainWindow : FAAppWindow
 {
     public MainWindow()
     {

@@ -13,8 +13,8 @@ using PelraLio.Database;
 using PelraLio.Models;
 using PelraLio.ViewModels;
 using Serilog;
-using Symbol = FluentAvalonia.UI.Controls.Symbol;
-using SymbolIcon = FluentAvalonia.UI.Controls.SymbolIcon;
+using Symbol = FluentAvalonia.UI.Controls.FASymbol;
+using SymbolIcon = FluentAvalonia.UI.Controls.FASymbolIcon;
 
 namespace PelraLio.Views;
 
