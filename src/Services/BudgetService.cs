@@ -100,8 +100,13 @@ public class BudgetService : IBudgetService
             .FirstOrDefaultAsync(b => b.Id == budget.Id)
             ?? throw new InvalidOperationException($"Orçamento Id={budget.Id} não encontrado.");
 
-        // Atualiza campos escalares
+        // Atualiza campos escalares. A tela reconstrói o orçamento ao salvar, sem a data de criação
+        // nem os vínculos que não mostra: ficam os gravados.
+        var (createdAt, customerId, orderId) = (existing.CreatedAt, existing.CustomerId, existing.ServiceOrderId);
         ctx.Entry(existing).CurrentValues.SetValues(budget);
+        existing.CreatedAt = createdAt;
+        existing.CustomerId = budget.CustomerId ?? customerId;
+        existing.ServiceOrderId = budget.ServiceOrderId ?? orderId;
 
         // ── Reconcilia itens ──────────────────────────────
         // Itens recebidos que já existem no banco (Id > 0):
@@ -121,6 +126,8 @@ public class BudgetService : IBudgetService
             if (item.Id > 0 && existemIds.Contains(item.Id))
             {
                 var dbItem = existing.Items.First(i => i.Id == item.Id);
+                // Items built by the form carry no BudgetId; it must not overwrite the stored one.
+                item.BudgetId = budget.Id;
                 ctx.Entry(dbItem).CurrentValues.SetValues(item);
             }
             else

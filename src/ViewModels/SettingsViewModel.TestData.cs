@@ -146,17 +146,17 @@ public partial class SettingsViewModel
                     Imei = $"{rng.Next(100000, 999999)}{rng.Next(100000, 999999)}{rng.Next(100, 999)}",
                     ProblemReported = problems[rng.Next(problems.Length)],
                     Status = status,
-                    TotalAmount = status == OrderStatus.Concluido ? rng.Next(50, 800) : 0,
+                    TotalAmount = status == OrderStatus.Finalizado ? rng.Next(50, 800) : 0,
                     CreatedAt = DateTime.UtcNow.AddDays(-diasAtras),
                 };
 
-                if (status >= OrderStatus.EmReparo)
+                if (status >= OrderStatus.EmAndamento)
                     order.ProblemFound = problems[rng.Next(problems.Length)];
 
-                if (status >= OrderStatus.Concluido)
+                if (status >= OrderStatus.Finalizado)
                     order.ServicePerformed = "Reparo realizado com sucesso.";
 
-                if (status == OrderStatus.Concluido)
+                if (status == OrderStatus.Finalizado)
                 {
                     var pay = rng.Next(3);
                     order.PayCash = pay == 0;
