@@ -395,7 +395,7 @@ namespace PelraLio;
             // This blocks the UI thread until the server has started on port 5123. If the port is
             // taken, the error is logged and the app runs on without the LAN API, so ApiServer
             // stays null.
-            _apiServer.StartAsync(ServiceProvider, fixedPort: 5123).GetAwaiter().GetResult();
+            _apiServer.StartAsync(ServiceProvider, port: 5123).GetAwaiter().GetResult();
             Log.Information("API HTTP LAN iniciada na porta {Port}", _apiServer.Port);
         }
         catch (Exception ex)

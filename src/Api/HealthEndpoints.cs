@@ -22,7 +22,7 @@ public static class HealthEndpoints
                 app = "PelraLio",
                 version,
                 timestamp = DateTime.UtcNow,
-                ip = GetLocalIp()
+                ip = LanDiscoveryService.GetLocalIp()
             });
         });
     }

@@ -14,7 +14,7 @@ public sealed class LanDiscoveryService : IDisposable
 
     private CancellationTokenSource? _cts;
     private Task? _broadcastTask;
-    private string _apiKey = string.Empty;
+    private Func<string> _apiKey = () => string.Empty;
     private readonly ILogger<LanDiscoveryService>? _logger;
 
     public LanDiscoveryService(ILogger<LanDiscoveryService>? logger = null)
@@ -22,7 +22,8 @@ public sealed class LanDiscoveryService : IDisposable
         _logger = logger;
     }
 
-    public void Start(int apiPort, string apiKey = "")
+    /// <summary>The key is read on every broadcast, so a regenerated key goes out at once.</summary>
+    public void Start(int apiPort, Func<string> apiKey)
     {
         _apiKey = apiKey;
         _cts = new CancellationTokenSource();
@@ -52,21 +53,21 @@ public sealed class LanDiscoveryService : IDisposable
         {
             using var udp = new UdpClient();
             udp.EnableBroadcast = true;
-            var endpoint = new IPEndPoint(IPAddress.Broadcast, DiscoveryPort);
-            var payload = JsonSerializer.Serialize(new
-            {
-                app = "PelraLio",
-                version = Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "0.1.1",
-                apiPort,
-                ip = GetLocalIp(),
-                key = _apiKey
-            });
-            var bytes = Encoding.UTF8.GetBytes(payload);
+            var endpoint = new IPEndPoint(LanAddress is { } lan ? IPAddress.Parse(lan) : IPAddress.Broadcast, DiscoveryPort);
             _logger?.LogInformation("Discovery UDP broadcast iniciado na porta {Port}", DiscoveryPort);
             while (!ct.IsCancellationRequested)
             {
                 try
                 {
+                    var payload = JsonSerializer.Serialize(new
+                    {
+                        app = "PelraLio",
+                        version = Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "0.1.1",
+                        apiPort,
+                        ip = GetLocalIp(),
+                        key = _apiKey()
+                    });
+                    var bytes = Encoding.UTF8.GetBytes(payload);
                     await udp.SendAsync(bytes, bytes.Length, endpoint);
                 }
                 catch (SocketException ex)
@@ -83,12 +84,19 @@ public sealed class LanDiscoveryService : IDisposable
         }
     }
 
+    /// <summary>
+    /// LAN address setting (environment variable PELRALIO_LAN_ADDRESS): when set, it replaces both
+    /// the address probed to find this machine's IP (8.8.8.8) and the discovery broadcast address
+    /// (255.255.255.255), e.g. 127.0.0.1 to keep a run on loopback.
+    /// </summary>
+    public static string? LanAddress => Environment.GetEnvironmentVariable("PELRALIO_LAN_ADDRESS") is { Length: > 0 } a ? a : null;
+
     public static string GetLocalIp()
     {
         try
         {
             using var s = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.IP);
-            s.Connect("8.8.8.8", 65530);
+            s.Connect(LanAddress ?? "8.8.8.8", 65530);
             return (s.LocalEndPoint as IPEndPoint)?.Address.ToString() ?? "127.0.0.1";
         }
         catch

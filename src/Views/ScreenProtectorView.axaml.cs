@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace PelraLio.Views;
+
+public partial class ScreenProtectorView : UserControl
+{
+    public ScreenProtectorView()
+    {
+        InitializeComponent();
+    }
+}
