@@ -130,7 +130,7 @@ public class BudgetsViewModel : ViewModelBase
         if (db == null || string.IsNullOrWhiteSpace(DeviceSearchText) || DeviceSearchText.Length < 1)
             return;
 
-        var results = db.SearchAll(DeviceSearchText, limit: 20);
+        var results = db.SearchAll(DeviceSearchText, maxResults: 20);
         // The list returned by the service is kept as-is, replacing the one that was cleared
         // above, so it must stay in the same order as DeviceSearchResults for ApplySearchResult to
         // match by index.

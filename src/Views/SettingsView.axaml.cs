@@ -7,8 +7,8 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using System.Runtime.Versioning;
-using Symbol = FluentAvalonia.UI.Controls.Symbol;
-using SymbolIcon = FluentAvalonia.UI.Controls.SymbolIcon;
+using Symbol = FluentAvalonia.UI.Controls.FASymbol;
+using SymbolIcon = FluentAvalonia.UI.Controls.FASymbolIcon;
 
 namespace PelraLio.Views;
 

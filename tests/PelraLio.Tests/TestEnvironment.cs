@@ -12,7 +12,7 @@ internal static class TestEnvironment
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
-        Directory.CreateDirectory(Path.Combine(Root, "data"));
+        Directory.CreateDirectory(Path.Combine(Root, "data", "PelraLio"));
         Directory.CreateDirectory(Path.Combine(Root, "config"));
     }
 
