@@ -395,7 +395,10 @@ namespace PelraLio;
             // This blocks the UI thread until the server has started on port 5123. If the port is
             // taken, the error is logged and the app runs on without the LAN API, so ApiServer
             // stays null.
-            _apiServer.StartAsync(ServiceProvider, port: 5123).GetAwaiter().GetResult();
+            // Started on a pool thread, so neither the server nor the discovery loop it starts
+            // resumes on the UI thread, which blocks here and again while stopping them.
+            var provider = ServiceProvider;
+            Task.Run(() => _apiServer.StartAsync(provider, port: 5123)).GetAwaiter().GetResult();
             Log.Information("API HTTP LAN iniciada na porta {Port}", _apiServer.Port);
         }
         catch (Exception ex)
@@ -591,7 +594,10 @@ namespace PelraLio;
 
             if (_apiServer != null)
             {
-                _apiServer.StopAsync().GetAwaiter().GetResult();
+                // Stopped on a pool thread: its awaits would otherwise queue their continuations
+                // on this UI thread, which is blocked waiting for them.
+                var server = _apiServer;
+                Task.Run(() => server.StopAsync()).GetAwaiter().GetResult();
                 _apiServer.Dispose();
                 _apiServer = null;
             }

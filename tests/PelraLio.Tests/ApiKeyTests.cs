@@ -3,6 +3,7 @@ using PelraLio.Api;
 
 namespace PelraLio.Tests;
 
+[Collection(PerUserFilesCollection.Name)]
 public class ApiKeyTests
 {
     private static (bool Allowed, int Status) Call(ApiKeyProvider keys, string path, string? authorization)
