@@ -95,6 +95,17 @@ public class ShellTests
     }
 
     [Fact]
+    public async Task TheTitleBarTakesTheSavedAccent()
+    {
+        var app = await RunningApp.GetAsync();
+        var window = await app.MainWindowAsync();
+        await app.OnUi(() => App.ApplyAccentColorAndPersist("#107C10"));
+        Assert.Equal(Avalonia.Media.Color.Parse("#107C10"), await app.OnUi(() => window.TitleBar.BackgroundColor));
+        Assert.Equal("#107C10", ThemePreferenceStore.LoadAccentColor());
+        await app.OnUi(() => App.ApplyAccentColorAndPersist("#0078D4"));
+    }
+
+    [Fact]
     public async Task EscapeSendsThePageBackToItsList()
     {
         var app = await RunningApp.GetAsync();
