@@ -355,7 +355,7 @@ public class BudgetsViewModel : ViewModelBase
         ResetForm();
         var svc = _serviceProvider.GetRequiredService<IBudgetService>();
         BudgetNumber = await svc.GetNextBudgetNumberAsync();
-        FormTitle = "Novo orçamento";
+        FormTitle = $"Novo orçamento Nº {BudgetNumber}";
         await LoadCustomersAndCatalogAsync();
         IsListMode = false;
         IsFormMode = true;
@@ -442,6 +442,7 @@ public class BudgetsViewModel : ViewModelBase
 
             // The form stays open after saving; the list reloads only on going back.
             SetStatus(EditingId > 0 ? "Orçamento atualizado." : "Orçamento salvo.", false);
+            EditingId = budget.Id;
         }
         catch (Exception ex)
         {
