@@ -11,13 +11,8 @@ namespace PelraLio.Tests;
 
 /// <summary>The budgets screen (Orçamentos) through its view model and the running program.</summary>
 [Collection(PerUserFilesCollection.Name)]
-public class BudgetsTests : IAsyncLifetime
+public class BudgetsTests
 {
-    public ValueTask InitializeAsync() => ValueTask.CompletedTask;
-
-    /// <summary>Leaves the main window on its start page, where the shell tests expect it.</summary>
-    public async ValueTask DisposeAsync() => await (await RunningApp.GetAsync()).ShowPageAsync<HomeViewModel>("Início");
-
     private static string Unique(string name) => $"{name} {Guid.NewGuid().ToString("N")[..6]}";
 
     /// <summary>A budget stored through the service, as another session would have saved it.</summary>

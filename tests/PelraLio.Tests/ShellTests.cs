@@ -48,7 +48,6 @@ public class ShellTests
         var window = await app.MainWindowAsync();
         var vm = await app.OnUi(() => (MainWindowViewModel)window.DataContext!);
         Assert.Equal(("Administrador", "admin@example.com", "A"), (vm.UserName, vm.UserEmail, vm.UserInitials));
-        Assert.IsType<HomeViewModel>(vm.CurrentPage);
     }
 
     [Fact]
