@@ -13,8 +13,9 @@ public readonly record struct UpdateCheck(string CurrentVersion, string RemoteVe
 
 public static class AppUpdateService
 {
-    public const string ManifestUrl = "https://phone-repair-app.example/downloads/latest.json";
-    public const string InstallerUrl = "https://phone-repair-app.example/downloads/PelraLio-Setup.exe";
+    // Settings PELRALIO_UPDATE_MANIFEST_URL and PELRALIO_UPDATE_INSTALLER_URL (environment) replace these addresses.
+    public static string ManifestUrl => Environment.GetEnvironmentVariable("PELRALIO_UPDATE_MANIFEST_URL") is { Length: > 0 } u ? u : "https://phone-repair-app.example/downloads/latest.json";
+    public static string InstallerUrl => Environment.GetEnvironmentVariable("PELRALIO_UPDATE_INSTALLER_URL") is { Length: > 0 } u ? u : "https://phone-repair-app.example/downloads/PelraLio-Setup.exe";
 
     private static readonly HttpClient Http = new()
     {

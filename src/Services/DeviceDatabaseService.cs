@@ -309,7 +309,8 @@ public sealed class DeviceDatabaseService
     /// Baixa devices.json completo, converte e salva em AppData, depois recarrega.</summary>
     public async Task<(bool Success, string Message)> UpdateFromRemoteAsync()
     {
-        const string url = "https://cdn.jsdelivr.net/gh/bsthen/device-models/devices.json";
+        // Setting PELRALIO_DEVICES_URL (environment) replaces this address.
+        var url = Environment.GetEnvironmentVariable("PELRALIO_DEVICES_URL") is { Length: > 0 } u ? u : "https://cdn.jsdelivr.net/gh/bsthen/device-models/devices.json";
         try
         {
             _logger.LogInformation("Baixando base de dispositivos de {Url}", url);
@@ -391,7 +392,9 @@ public sealed class DeviceDatabaseService
             {
                 // The brand names in SpecsBrands are used as-is in the file name, so they must
                 // match the remote file naming.
-                var url = $"https://raw.githubusercontent.com/AnarDevStudio/PhoneSpecsAPI/master/data/{brand}_data.json";
+                // Setting PELRALIO_DEVICE_SPECS_URL (environment) replaces the folder of these files.
+                var folder = Environment.GetEnvironmentVariable("PELRALIO_DEVICE_SPECS_URL") is { Length: > 0 } f ? f : "https://raw.githubusercontent.com/AnarDevStudio/PhoneSpecsAPI/master/data";
+                var url = $"{folder}/{brand}_data.json";
                 try
                 {
                     var json = await http.GetStringAsync(url);

@@ -312,10 +312,17 @@ InitAccentColors();
 								Directory.CreateDirectory(backupDir);
 								// The second-level timestamp keeps each backup distinct, e.g.
 								// "assistencia_20240105_093012.db"; two backups within the same
-								// second overwrite each other because of the overwrite flag.
+								// second overwrite each other.
 								var timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
 								var backupPath = Path.Combine(backupDir, $"assistencia_{timestamp}.db");
-								File.Copy(dbPath, backupPath, true);
+								// The database runs in WAL mode, so its file alone can lack recent
+								// changes, even its tables: SQLite's own backup copies the whole.
+								using (var source = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={dbPath};Pooling=False"))
+								using (var target = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={backupPath};Pooling=False"))
+								{
+										source.Open();
+										source.BackupDatabase(target);
+								}
 
 								// Photos are copied only when their folder exists; a missing photo
 								// folder is not an error.
@@ -449,7 +456,7 @@ InitAccentColors();
 				var width = 80.0;
 				// The width is parsed with the invariant culture, so "58.5" is accepted and "58,5"
 				// is not; anything unparsable or not positive falls back to 80 mm.
-				if (double.TryParse(PrintThermalWidthText?.Trim(), System.Globalization.NumberStyles.Number,
+				if (double.TryParse(PrintThermalWidthText?.Trim(), System.Globalization.NumberStyles.Float,
 					System.Globalization.CultureInfo.InvariantCulture, out var w) && w > 0)
 						width = w;
 

@@ -14,6 +14,17 @@ namespace PelraLio.Views;
 
 public partial class SettingsView : UserControl
 {
+    public SettingsView()
+    {
+        // Loads the markup layout; the grid is only reachable by name afterwards.
+        InitializeComponent();
+    }
+
+    // The markup reaches the code-built templates below through these.
+    public static ITemplate<Panel?> AccentPanelTemplate { get; } = new FuncTemplate<Panel?>(BuildAccentColorsPanel);
+    public static IDataTemplate AccentItemTemplate { get; } = new FuncDataTemplate<object>((_, _) => BuildAccentColorButton());
+    public static IDataTemplate CatalogActionsTemplate { get; } = new FuncDataTemplate<object>((_, _) => BuildCatalogItemActions());
+
     // ── Accent colour list: items panel ──
     private static Panel BuildAccentColorsPanel() => new WrapPanel
     {
@@ -47,7 +58,6 @@ public partial class SettingsView : UserControl
     private static Control BuildAccentColorSwatch()
     {
         var fill = new SolidColorBrush();
-        fill.Bind(SolidColorBrush.ColorProperty, new Binding("Color"));
 
         var swatch = new Ellipse
         {
@@ -57,6 +67,8 @@ public partial class SettingsView : UserControl
             VerticalAlignment   = VerticalAlignment.Center,
             Fill                = fill
         };
+        // A brush has no DataContext of its own: the colour is read through the swatch it fills.
+        fill.Bind(SolidColorBrush.ColorProperty, new Binding("DataContext.Color") { Source = swatch });
 
         // The ring is drawn over the fill at the same size; a thick stroke therefore eats into the
         // colour rather than growing the circle.

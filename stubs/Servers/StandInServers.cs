@@ -32,6 +32,7 @@ public static class StandInServers
         var app = builder.Build();
         LicenseStandIn.Map(app);
         new TrackingStandIn(trackingApiKey.Trim()).Map(app);
+        DownloadStandIn.Map(app);
         await app.StartAsync();
 
         var bound = app.Services.GetRequiredService<IServer>().Features
@@ -54,6 +55,11 @@ public sealed class StandInServer(WebApplication app, string url, string trackin
     public string TrackingApiKey { get; } = trackingApiKey;
     /// <summary>The value for PELRALIO_LICENSE_URL.</summary>
     public string LicenseUrl => Url + LicenseStandIn.Path;
+    /// <summary>The values for PELRALIO_UPDATE_MANIFEST_URL, PELRALIO_UPDATE_INSTALLER_URL, PELRALIO_DEVICES_URL and PELRALIO_DEVICE_SPECS_URL.</summary>
+    public string UpdateManifestUrl => Url + DownloadStandIn.ManifestPath;
+    public string UpdateInstallerUrl => Url + DownloadStandIn.InstallerPath;
+    public string DevicesUrl => Url + DownloadStandIn.DevicesPath;
+    public string DeviceSpecsUrl => Url + DownloadStandIn.SpecsFolder;
 
     public async ValueTask DisposeAsync()
     {

@@ -3,6 +3,8 @@ using PelraLio.Services;
 
 namespace PelraLio.Tests;
 
+// In the per-user collection: the device-database update (SettingsTests) writes the per-user copy these read.
+[Collection(PerUserFilesCollection.Name)]
 public class DeviceDatabaseTests
 {
     private readonly DeviceDatabaseService _db = new(NullLogger<DeviceDatabaseService>.Instance);

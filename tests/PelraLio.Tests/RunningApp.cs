@@ -34,6 +34,10 @@ public sealed class RunningApp
         var servers = await StandInServers.StartAsync("http://127.0.0.1:0", "chave-dos-testes");
         Environment.SetEnvironmentVariable("PELRALIO_LICENSE_URL", servers.LicenseUrl);
         Environment.SetEnvironmentVariable("PELRALIO_LAN_ADDRESS", "127.0.0.1");
+        Environment.SetEnvironmentVariable("PELRALIO_UPDATE_MANIFEST_URL", servers.UpdateManifestUrl);
+        Environment.SetEnvironmentVariable("PELRALIO_UPDATE_INSTALLER_URL", servers.UpdateInstallerUrl);
+        Environment.SetEnvironmentVariable("PELRALIO_DEVICES_URL", servers.DevicesUrl);
+        Environment.SetEnvironmentVariable("PELRALIO_DEVICE_SPECS_URL", servers.DeviceSpecsUrl);
 
         var started = new TaskCompletionSource<ClassicDesktopStyleApplicationLifetime>(TaskCreationOptions.RunContinuationsAsynchronously);
         var ui = new Thread(() =>
