@@ -7,9 +7,7 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.VisualTree;
-using Microsoft.AspNetCore.Http;
 using Microsoft.Data.Sqlite;
-using PelraLio.Api;
 using PelraLio.Data;
 using PelraLio.Models;
 using PelraLio.Services;
@@ -66,17 +64,14 @@ public class SettingsTests
     public async Task ANewApiKeyIsTheOnlyOneTheApiAccepts()
     {
         var (app, vm, _) = await OpenAsync();
-        // The key check the running API puts before every endpoint (in process: other runs on this
-        // machine may hold the API's fixed port).
         static bool Accepts(string key)
         {
-            var request = new DefaultHttpContext();
-            request.Request.Path = "/api/customers";
-            request.Request.Headers.Authorization = "Bearer " + key;
-            return ApiAuthMiddleware.Authorize(request, App.ApiServer!.KeyProvider);
+            using var http = new HttpClient();
+            http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", key);
+            return http.GetAsync("http://127.0.0.1:5123/api/customers").Result.IsSuccessStatusCode;
         }
 
-        var old = await app.OnUi(() => vm.ApiKey);
+        var old = App.ApiServer!.KeyProvider.ApiKey;
         Assert.True(Accepts(old));
         await app.OnUi(() => vm.RegenerateApiKeyCommand.Execute().ToTask());
         var (key, connection) = await app.OnUi(() => (vm.ApiKey, vm.ApiConnectionString));
