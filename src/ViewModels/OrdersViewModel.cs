@@ -287,8 +287,8 @@ public class OrdersViewModel : ViewModelBase, IResettableView
     {
         Breadcrumb = mode switch
         {
-            ViewMode.View when ViewingOrder != null => $"Ordens de Serviço  ›  OS #{ViewingOrder.Id} — {ViewingOrder.CustomerName}",
-            ViewMode.Form when Editor.EditingDatabaseId > 0 => $"Ordens de Serviço  ›  OS #{Editor.EditingDatabaseId}  ›  Editar",
+            ViewMode.View when ViewingOrder != null => $"Ordens de Serviço  ›  OS #{ViewingOrder.OrderNumber} — {ViewingOrder.CustomerName}",
+            ViewMode.Form when Editor.EditingDatabaseId > 0 => $"Ordens de Serviço  ›  OS #{Editor.OrderNumber}  ›  Editar",
             ViewMode.Form => "Ordens de Serviço  ›  Nova ordem",
             _ => string.Empty
         };
@@ -302,8 +302,8 @@ public class OrdersViewModel : ViewModelBase, IResettableView
 
     private async Task StartNewOrderAsync()
     {
-        SetMode(ViewMode.Form);
         await Editor.PrepareNewAsync();
+        SetMode(ViewMode.Form);
     }
 
     /// <summary>
@@ -444,15 +444,15 @@ public class OrdersViewModel : ViewModelBase, IResettableView
     {
         // Editing starts from the fully loaded ViewingOrder rather than a list row.
         if (ViewingOrder == null) return;
-        SetMode(ViewMode.Form);
         await Editor.BeginEditAsync(ViewingOrder);
+        SetMode(ViewMode.Form);
     }
 
     public async Task EditOrderAsync(ServiceOrder order)
     {
         if (order == null) return;
-        SetMode(ViewMode.Form);
         await Editor.BeginEditAsync(order);
+        SetMode(ViewMode.Form);
     }
 
     private async Task OpenOrderPdfAsync(ServiceOrder order)

@@ -404,6 +404,7 @@ public class ServiceOrderEditorViewModel : ViewModelBase
         SaveActionLabel = "Salvar ordem";
 
         await LoadRegisteredCustomersAsync();
+        await LoadPhotosAsync();
     }
 
     public async Task BeginEditAsync(ServiceOrder o)
