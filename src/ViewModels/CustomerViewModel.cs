@@ -215,7 +215,8 @@ namespace PelraLio.ViewModels
 
             // The document is optional and is checked only when something was entered. The same
             // applies to ZipCode below.
-            if (!string.IsNullOrWhiteSpace(Document) && !BrazilianInputs.IsValidCpf(Document))
+            // Only a person's document is a CPF; a company's CNPJ is not checked.
+            if (Type == CustomerType.Individual && !string.IsNullOrWhiteSpace(Document) && !BrazilianInputs.IsValidCpf(Document))
             {
                 message = "CPF inválido.";
                 return false;

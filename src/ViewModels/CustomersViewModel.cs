@@ -152,7 +152,7 @@ public class CustomersViewModel : ViewModelBase, IResettableView
         _logger.LogDebug("Inicializando CustomersViewModel (serviço disponível: {HasService})", _customerService != null);
 
         // Inicializar comandos antes de chamar LoadCustomersAsync
-        AddCustomerCommand = ReactiveCommand.Create(() => SetMode(CustomerViewMode.Add));
+        AddCustomerCommand = ReactiveCommand.Create(() => { NewCustomer.ClearCommand.Execute(null); SetMode(CustomerViewMode.Add); });
         ListCustomersCommand = ReactiveCommand.Create(() => SetMode(CustomerViewMode.List));
         ClearFilterCommand = ReactiveCommand.CreateFromTask(ClearFilterAndReloadAsync);
         PerformSearchCommand = ReactiveCommand.CreateFromTask(SearchCustomersAsync);
@@ -466,6 +466,7 @@ public class CustomersViewModel : ViewModelBase, IResettableView
             {
                 _logger.LogInformation("Cliente {Id} excluído com sucesso", customer.Id);
                 await RemoveFromCollectionAsync(customer);
+                if (IsViewMode) await InvokeOnUiAsync(() => SetMode(CustomerViewMode.List));
             }
             else
             {
