@@ -20,10 +20,8 @@ public class OrdersTests
     private static async Task<(RunningApp App, OrdersViewModel Page, OrdersView View)> PageAsync()
     {
         var app = await RunningApp.GetAsync();
-        var window = await app.MainWindowAsync();
         var page = await app.ShowPageAsync<OrdersViewModel>("Ordens");
-        var view = await app.OnUi(() => { window.UpdateLayout(); return window.GetVisualDescendants().OfType<OrdersView>().Single(); });
-        return (app, page, view);
+        return (app, page, await app.ViewAsync<OrdersView>());
     }
 
     private static async Task<ServiceOrder> AddAsync(RunningApp app, string name, OrderStatus status = OrderStatus.Aberto, decimal total = 0m, int numberGap = 0, Action<ServiceOrder>? with = null)

@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using PelraLio.StandIns;
 using PelraLio.ViewModels;
@@ -123,6 +124,13 @@ public sealed class RunningApp
             if (vm.FooterMenuItems.Contains(item)) vm.SelectedFooterItem = item; else vm.SelectedMenuItem = item;
             return (T)vm.CurrentPage!;
         });
+    }
+
+    /// <summary>The view the main window shows for the current page.</summary>
+    public async Task<TView> ViewAsync<TView>() where TView : Control
+    {
+        var window = await MainWindowAsync();
+        return await OnUi(() => { window.UpdateLayout(); return window.GetVisualDescendants().OfType<TView>().Single(); });
     }
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();

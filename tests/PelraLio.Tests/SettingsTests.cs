@@ -24,10 +24,8 @@ public class SettingsTests
     private static async Task<(RunningApp App, SettingsViewModel Vm, SettingsView View)> OpenAsync()
     {
         var app = await RunningApp.GetAsync();
-        var window = await app.MainWindowAsync();
         var vm = await app.ShowPageAsync<SettingsViewModel>("Configurações");
-        var view = await app.OnUi(() => { window.UpdateLayout(); return window.GetVisualDescendants().OfType<SettingsView>().Single(); });
-        return (app, vm, view);
+        return (app, vm, await app.ViewAsync<SettingsView>());
     }
 
     /// <summary>The button of a list row (users, catalogue) as the screen builds it, clicked through its command.</summary>
