@@ -14,6 +14,8 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
         Directory.CreateDirectory(Path.Combine(Root, "data", "PelraLio"));
         Directory.CreateDirectory(Path.Combine(Root, "config"));
+        // Nothing a test runs may reach a real desktop opener, whichever test runs first.
+        RuntimeHelpers.RunClassConstructor(typeof(ShellOpener).TypeHandle);
     }
 
     public static string AppDataDir =>
