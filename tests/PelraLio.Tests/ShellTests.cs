@@ -105,7 +105,7 @@ public class ShellTests
     }
 
     [Fact]
-    public async Task EscapeSendsThePageBackToItsList()
+    public async Task ShortcutsAndTheMenuActOnThePageShown()
     {
         var app = await RunningApp.GetAsync();
         var window = await app.MainWindowAsync();
@@ -115,6 +115,21 @@ public class ShellTests
 
         await app.OnUi(() => window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null));
         Assert.False(page.IsEditing);
+
+        // Tapping the menu entry already shown does the same.
+        await app.OnUi(() => page.NewGroupCommand.Execute().ToTask());
+        await app.OnUi(() =>
+        {
+            var shell = (MainWindowViewModel)window.DataContext!;
+            shell.HandleMenuItemTapped(shell.SelectedMenuItem!);
+        });
+        Assert.False(page.IsEditing);
+
+        // Ctrl+N opens a new customer's form on the customers page.
+        var customers = await app.ShowPageAsync<CustomersViewModel>("Clientes");
+        await app.OnUi(() => window.KeyPress(Key.N, RawInputModifiers.Control, PhysicalKey.N, "n"));
+        Assert.True(await app.OnUi(() => customers.IsAddMode));
+        await app.OnUi(() => customers.ResetToList());
     }
 
     [Fact]
