@@ -56,7 +56,7 @@ public class ApiTests
         var found = await http.GetFromJsonAsync<List<ServiceOrder>>("/api/orders?q=cliente api");
         Assert.Equal(("Conector de carga", OrderStatus.EmAndamento), (found!.Single().ProblemFound, found.Single().Status));
 
-        var screen = app.Get<MainWindowViewModel>().MenuItems.Select(i => i.TargetPage).OfType<OrdersViewModel>().Single();
+        var screen = await app.ShowPageAsync<OrdersViewModel>("Ordens");
         await app.OnUi(() => { screen.SearchTerm = ""; return screen.RefreshCommand.Execute().ToTask(); });
         await app.UntilAsync(() => screen.Orders.Any(o => o.Id == order.Id), "OS criada pela API na lista");
     }
@@ -94,7 +94,7 @@ public class ApiTests
         Assert.Equal("image/png", file.Content.Headers.ContentType!.MediaType);
         Assert.Equal(bytes, await file.Content.ReadAsByteArrayAsync());
 
-        var screen = app.Get<MainWindowViewModel>().MenuItems.Select(i => i.TargetPage).OfType<OrdersViewModel>().Single();
+        var screen = await app.ShowPageAsync<OrdersViewModel>("Ordens");
         await app.OnUi(() => screen.EditOrderCommand.Execute(order).ToTask());
         Assert.True(await app.OnUi(() => screen.Editor.Photos.Single().Exists));
         await app.OnUi(() => screen.ResetToList());

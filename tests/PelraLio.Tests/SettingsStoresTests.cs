@@ -8,12 +8,23 @@ namespace PelraLio.Tests;
 public class PerUserFilesCollection { public const string Name = "PerUserFiles"; }
 
 [Collection(PerUserFilesCollection.Name)]
-public class SettingsStoresTests
+public class SettingsStoresTests : IDisposable
 {
+    private static readonly string[] Files = [.. new[] { "theme.json", "print.json", "server.json", "license.json" }.Select(n => Path.Combine(TestEnvironment.AppDataDir, n))];
+
+    // Each test leaves the per-user files as it found them, so the tests after it see the same.
+    private readonly Dictionary<string, byte[]?> _found = Files.ToDictionary(f => f, f => File.Exists(f) ? File.ReadAllBytes(f) : null);
+
+    public void Dispose()
+    {
+        foreach (var (file, bytes) in _found)
+            if (bytes is null) File.Delete(file); else File.WriteAllBytes(file, bytes);
+    }
+
     private static void DeleteSettings()
     {
-        foreach (var name in new[] { "theme.json", "print.json", "server.json", "license.json" })
-            File.Delete(Path.Combine(TestEnvironment.AppDataDir, name));
+        foreach (var file in Files)
+            File.Delete(file);
     }
 
     [Fact]
