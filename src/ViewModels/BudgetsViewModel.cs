@@ -53,21 +53,18 @@ public class BudgetsViewModel : ViewModelBase
         SendWhatsAppCommand = ReactiveCommand.Create<Budget>(SendWhatsApp);
         ConvertToOrderCommand = ReactiveCommand.CreateFromTask<Budget>(ConvertToOrderAsync);
 
-        // Sugestões de marca/modelo — debounce 150ms
+        // Sugestões de marca/modelo — na hora, para a caixa abrir a lista com as do texto digitado
         this.WhenAnyValue(x => x.DeviceBrand)
-            .Throttle(TimeSpan.FromMilliseconds(150))
             .ObserveOn(RxApp.MainThreadScheduler)
             .Subscribe(_ => RefreshBrandSuggestions());
 
         // Reage também ao digitar o modelo — filtra por marca+modelo
         this.WhenAnyValue(x => x.DeviceModel)
-            .Throttle(TimeSpan.FromMilliseconds(150))
             .ObserveOn(RxApp.MainThreadScheduler)
             .Subscribe(_ => RefreshModelSuggestions());
 
         // Busca inteligente — reage ao DeviceSearchText
         this.WhenAnyValue(x => x.DeviceSearchText)
-            .Throttle(TimeSpan.FromMilliseconds(200))
             .ObserveOn(RxApp.MainThreadScheduler)
             .Subscribe(_ => RefreshDeviceSearch());
 
@@ -112,8 +109,7 @@ public class BudgetsViewModel : ViewModelBase
             _lastSearchResults.Clear();
         }, DispatcherPriority.Background);
 
-        // Called directly so model suggestions update right away, without waiting for the 150ms
-        // throttle on DeviceModel.
+        // Called directly so model suggestions follow the new brand right away.
         RefreshModelSuggestions();
     }
 
@@ -121,6 +117,8 @@ public class BudgetsViewModel : ViewModelBase
 
     private void RefreshDeviceSearch()
     {
+        // A result picked in the box leaves the list as it is, so the pick can be applied from it.
+        if (DeviceSearchResults.Contains(DeviceSearchText)) return;
         DeviceSearchResults.Clear();
         _lastSearchResults.Clear();
 
@@ -142,41 +140,36 @@ public class BudgetsViewModel : ViewModelBase
 
     private void RefreshBrandSuggestions()
     {
-        BrandSuggestions.Clear();
-
         var db = _serviceProvider.GetService<DeviceDatabaseService>();
-        if (db == null || string.IsNullOrWhiteSpace(DeviceBrand))
-            return;
+        var suggestions = db == null || string.IsNullOrWhiteSpace(DeviceBrand) ? [] : db.GetBrands(DeviceBrand);
 
         // Para se já é uma marca exata do dataset
-        var suggestions = db.GetBrands(DeviceBrand);
         // When the typed brand already equals the only match, ignoring case, the suggestion list
-        // stays empty so the dropdown does not reopen over a finished entry.
+        // is left as it is, so the dropdown does not reopen over a finished entry and a brand
+        // picked from it stays picked.
         if (suggestions.Count == 1 &&
             suggestions[0].Equals(DeviceBrand, StringComparison.OrdinalIgnoreCase))
             return;
 
+        BrandSuggestions.Clear();
         foreach (var s in suggestions.Take(8))
             BrandSuggestions.Add(s);
     }
 
     private void RefreshModelSuggestions()
     {
-        ModelSuggestions.Clear();
-
         var db = _serviceProvider.GetService<DeviceDatabaseService>();
-        if (db == null || string.IsNullOrWhiteSpace(DeviceBrand))
-            return;
 
         // Filtra modelos da marca conforme o que foi digitado no modelo
         var typedModel = string.IsNullOrWhiteSpace(DeviceModel) ? null : DeviceModel;
-        var suggestions = db.GetModels(DeviceBrand, typedModel);
+        var suggestions = db == null || string.IsNullOrWhiteSpace(DeviceBrand) ? [] : db.GetModels(DeviceBrand, typedModel);
 
-        // Para se já é um modelo exato do dataset
+        // Para se já é um modelo exato do dataset (a lista fica como está)
         if (suggestions.Count == 1 &&
             suggestions[0].Equals(DeviceModel, StringComparison.OrdinalIgnoreCase))
             return;
 
+        ModelSuggestions.Clear();
         foreach (var s in suggestions.Take(10))
             ModelSuggestions.Add(s);
     }

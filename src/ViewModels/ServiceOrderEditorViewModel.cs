@@ -230,14 +230,13 @@ public class ServiceOrderEditorViewModel : ViewModelBase
             }
         });
 
-        // Sugestões dinâmicas de marca e modelo (debounced)
+        // Sugestões dinâmicas de marca e modelo, na hora: a caixa abre a lista com as sugestões
+        // do texto digitado, não com as da tecla anterior.
         this.WhenAnyValue(x => x.DeviceBrand)
-            .Throttle(TimeSpan.FromMilliseconds(150))
             .ObserveOn(RxApp.MainThreadScheduler)
             .Subscribe(_ => RefreshBrandSuggestions());
 
         this.WhenAnyValue(x => x.DeviceModel)
-            .Throttle(TimeSpan.FromMilliseconds(150))
             .ObserveOn(RxApp.MainThreadScheduler)
             .Subscribe(_ => RefreshModelSuggestions());
 
@@ -247,7 +246,6 @@ public class ServiceOrderEditorViewModel : ViewModelBase
             .Subscribe(_ => TryImeiLookup());
 
         this.WhenAnyValue(x => x.DeviceSearchText)
-            .Throttle(TimeSpan.FromMilliseconds(200))
             .ObserveOn(RxApp.MainThreadScheduler)
             .Subscribe(_ => RefreshDeviceSearch());
 
@@ -277,13 +275,14 @@ public class ServiceOrderEditorViewModel : ViewModelBase
             DeviceSearchResults.Clear();
             _lastSearchResults.Clear();
         }, DispatcherPriority.Background);
-        // Called directly so the model suggestions match the new brand without waiting for the 150
-        // ms throttle.
+        // Called directly so the model suggestions match the new brand right away.
         RefreshModelSuggestions();
     }
 
     private void RefreshDeviceSearch()
     {
+        // A result picked in the box leaves the list as it is, so the pick can be applied from it.
+        if (DeviceSearchResults.Contains(DeviceSearchText)) return;
         DeviceSearchResults.Clear();
         _lastSearchResults.Clear();
 
@@ -315,36 +314,28 @@ public class ServiceOrderEditorViewModel : ViewModelBase
 
     private void RefreshBrandSuggestions()
     {
-        BrandSuggestions.Clear();
-
-        if (_deviceDb == null || string.IsNullOrWhiteSpace(DeviceBrand) || DeviceBrand.Length < 1)
-            return;
-
-        var brands = _deviceDb.GetBrands(DeviceBrand);
-        // When the only match equals the typed brand (ignoring case), no suggestions are shown, so
-        // the dropdown closes once the brand is complete.
+        var brands = _deviceDb == null || string.IsNullOrWhiteSpace(DeviceBrand) ? [] : _deviceDb.GetBrands(DeviceBrand);
+        // When the only match equals the typed brand (ignoring case), the list is left as it is, so
+        // it does not reopen over a complete brand and a brand picked from it stays picked.
         if (brands.Count == 1 && brands[0].Equals(DeviceBrand, StringComparison.OrdinalIgnoreCase))
             return;
 
+        BrandSuggestions.Clear();
         foreach (var b in brands.Take(8))
             BrandSuggestions.Add(b);
     }
 
     private void RefreshModelSuggestions()
     {
-        ModelSuggestions.Clear();
-
         // Models are only suggested for a brand, so an empty brand gives an empty list. An empty
         // model means no filter.
-        if (_deviceDb == null || string.IsNullOrWhiteSpace(DeviceBrand))
-            return;
-
         var filter = string.IsNullOrWhiteSpace(DeviceModel) ? null : DeviceModel;
-        var models = _deviceDb.GetModels(DeviceBrand, filter);
-        // Same rule as brands: a single exact match hides the list.
+        var models = _deviceDb == null || string.IsNullOrWhiteSpace(DeviceBrand) ? [] : _deviceDb.GetModels(DeviceBrand, filter);
+        // Same rule as brands: a single exact match leaves the list as it is.
         if (models.Count == 1 && models[0].Equals(DeviceModel, StringComparison.OrdinalIgnoreCase))
             return;
 
+        ModelSuggestions.Clear();
         foreach (var m in models.Take(10))
             ModelSuggestions.Add(m);
     }

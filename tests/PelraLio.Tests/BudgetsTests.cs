@@ -261,4 +261,22 @@ public class BudgetsTests
         Assert.Null(await app.Get<IBudgetService>().GetByIdAsync(budget.Id));
         Assert.False(await app.OnUi(() => vm.Budgets.Any(b => b.Id == budget.Id)));
     }
+
+    [Fact]
+    public async Task BrandAndModelPickedFromTheirListsStay()
+    {
+        var app = await RunningApp.GetAsync();
+        var vm = await PageAsync(app);
+        await Run(app, () => vm.NewBudgetCommand.Execute());
+        // Busca, marca e modelo, nessa ordem.
+        var view = await app.ViewAsync<PelraLio.Views.BudgetsView>();
+        var boxes = await app.OnUi(() => view.GetVisualDescendants().OfType<AutoCompleteBox>().ToList());
+        await app.PickAsync(boxes[1], "Motor");
+        await app.PickAsync(boxes[2], "G5");
+
+        Assert.Equal(("Motorola", "Moto G54"), await app.OnUi(() => (boxes[1].Text, boxes[2].Text)));
+        Assert.Equal(("Motorola", "Moto G54"), (vm.DeviceBrand, vm.DeviceModel));
+        await app.UntilAsync(() => vm.HasDeviceSpecs, "especificações do aparelho");
+        await Run(app, () => vm.BackToListCommand.Execute());
+    }
 }

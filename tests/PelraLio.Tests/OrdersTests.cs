@@ -295,4 +295,20 @@ public class OrdersTests
         Assert.Equal(("Galaxy A32", null), (page.Editor.DeviceModel, page.Editor.ImeiLookupHint));
         await app.OnUi(() => page.BackToListCommand.Execute().ToTask());
     }
+
+    [Fact]
+    public async Task BrandAndModelPickedFromTheirListsStay()
+    {
+        var (app, page, view) = await PageAsync();
+        await app.OnUi(() => page.NewOrderCommand.Execute().ToTask());
+        // Busca, marca e modelo, nessa ordem.
+        var boxes = await app.OnUi(() => view.GetVisualDescendants().OfType<AutoCompleteBox>().ToList());
+        await app.PickAsync(boxes[1], "Motor");
+        await app.PickAsync(boxes[2], "G5");
+
+        Assert.Equal(("Motorola", "Moto G54"), await app.OnUi(() => (boxes[1].Text, boxes[2].Text)));
+        Assert.Equal(("Motorola", "Moto G54"), (page.Editor.DeviceBrand, page.Editor.DeviceModel));
+        await app.UntilAsync(() => page.Editor.HasDeviceSpecs, "especificações do aparelho");
+        await app.OnUi(() => page.BackToListCommand.Execute().ToTask());
+    }
 }

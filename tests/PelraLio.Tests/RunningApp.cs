@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
@@ -131,6 +132,20 @@ public sealed class RunningApp
     {
         var window = await MainWindowAsync();
         return await OnUi(() => { window.UpdateLayout(); return window.GetVisualDescendants().OfType<TView>().Single(); });
+    }
+
+    /// <summary>
+    /// Types <paramref name="typed"/> into the box as a user does, highlights the first suggestion
+    /// of the list it opens, waits past any suggestion refresh and confirms with Enter.
+    /// </summary>
+    public async Task PickAsync(AutoCompleteBox box, string typed)
+    {
+        var window = (Window)TopLevel.GetTopLevel(box)!;
+        await OnUi(() => { box.Focus(); window.KeyTextInput(typed); });
+        await UntilAsync(() => box.IsDropDownOpen, "lista de sugestões de " + typed);
+        await OnUi(() => window.KeyPress(Key.Down, RawInputModifiers.None, PhysicalKey.ArrowDown, null));
+        await Task.Delay(500);
+        await OnUi(() => window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null));
     }
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
