@@ -394,7 +394,7 @@ namespace PelraLio;
             _apiServer = new EmbeddedApiServer();
             // This blocks the UI thread until the server has started on port 5123. If the port is
             // taken, the error is logged and the app runs on without the LAN API, so ApiServer
-            // stays null.
+            // is set back to null.
             // Started on a pool thread, so neither the server nor the discovery loop it starts
             // resumes on the UI thread, which blocks here and again while stopping them.
             var provider = ServiceProvider;
@@ -403,6 +403,7 @@ namespace PelraLio;
         }
         catch (Exception ex)
         {
+            _apiServer = null;
             Log.Error(ex, "Não foi possível iniciar o servidor API HTTP");
         }
     }

@@ -90,8 +90,9 @@ public class ServiceOrderService : IServiceOrderService
         var (createdAt, token) = (existing.CreatedAt, existing.TrackingToken);
         ctx.Entry(existing).CurrentValues.SetValues(order);
         existing.CreatedAt = createdAt;
+        // A OS do chamador também recebe o token gravado, para que a sincronização envie o token que ela tem.
         if (string.IsNullOrWhiteSpace(order.TrackingToken))
-            existing.TrackingToken = token;
+            existing.TrackingToken = order.TrackingToken = token;
         await ctx.SaveChangesAsync();
         _logger.LogInformation("OS {N} atualizada", order.OrderNumber);
     }

@@ -185,6 +185,9 @@ public class MainWindowViewModel : ViewModelBase
             var mainVm = _serviceProvider.GetRequiredService<MainWindowViewModel>();
             mainVm.CurrentUser = user;
             var newMain = new MainWindow { DataContext = mainVm };
+            // As App does for the first main window: closing it ends the program, which the hidden
+            // login windows would otherwise keep running.
+            newMain.Closing += (_, _) => { if (desktop.MainWindow == newMain) Environment.Exit(0); };
             desktop.MainWindow = newMain;
             newMain.Show();
             loginWindow.Hide();

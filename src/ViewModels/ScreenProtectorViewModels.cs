@@ -97,8 +97,11 @@ namespace PelraLio.ViewModels
 
         private void StartNewGroup()
         {
-            // Proposes the next code from the current count, e.g. 12 groups gives "P013".
-            EditCode = $"P{_service.GroupCount + 1:D3}";
+            // Proposes the next code from the current count, e.g. 12 groups gives "P013", or the
+            // first one after it that no group has, since a deleted group leaves a gap.
+            var next = _service.GroupCount + 1;
+            while (_service.AllGroups.Any(g => g.Code == $"P{next:D3}")) next++;
+            EditCode = $"P{next:D3}";
             EditModels = string.Empty;
             EditError = string.Empty;
             IsEditing = true;

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
 using System.Text.Json;
@@ -121,5 +122,25 @@ public class ApiTests
 
         var fresh = App.ApiServer.KeyProvider.Regenerate();
         Assert.Equal(fresh, (await NextAsync()).GetProperty("key").GetString());
+    }
+
+    [Fact]
+    public async Task AServerThatCouldNotStartIsShownStopped()
+    {
+        var (app, _) = await ConnectAsync();
+        var running = App.ApiServer;
+        var field = typeof(App).GetField("_apiServer", BindingFlags.Static | BindingFlags.NonPublic)!;
+        try
+        {
+            // Port 5123 is already taken by the server App started.
+            await app.OnUi(() => typeof(App).GetMethod("StartApiServer", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, null));
+            Assert.Null(App.ApiServer);
+            var settings = await app.OnUi(() => app.Get<SettingsViewModel>());
+            Assert.Equal((false, "(servidor não iniciado)"), (settings.ApiServerRunning, settings.ApiUrl));
+        }
+        finally
+        {
+            field.SetValue(null, running);
+        }
     }
 }

@@ -311,4 +311,29 @@ public class OrdersTests
         await app.UntilAsync(() => page.Editor.HasDeviceSpecs, "especificações do aparelho");
         await app.OnUi(() => page.BackToListCommand.Execute().ToTask());
     }
+
+    [Fact]
+    public async Task SavingWithTheTrackingServerOnSendsTheStoredToken()
+    {
+        var (app, page, _) = await PageAsync();
+        // A token the tracking server does not know yet, as after the server lost its data.
+        var order = await AddAsync(app, "Rastreio " + Guid.NewGuid().ToString("N")[..8], with: o => o.TrackingToken = "tok-" + Guid.NewGuid().ToString("N"));
+        var (sync, found) = (app.Get<StatusSyncService>(), ServerConfigStore.Load());
+        ServerConfigStore.Save(new ServerConfig { ServerUrl = app.Servers.Url, ApiKey = app.Servers.TrackingApiKey, Enabled = true });
+        sync.LoadFromStore();
+        try
+        {
+            await app.OnUi(() => page.EditOrderCommand.Execute(order).ToTask());
+            await SaveAnsweringAsync(app, page, FAContentDialogResult.None);
+        }
+        finally
+        {
+            ServerConfigStore.Save(found);
+            sync.LoadFromStore();
+        }
+
+        Assert.Equal(order.TrackingToken, (await app.Get<IServiceOrderService>().GetByIdAsync(order.Id))!.TrackingToken);
+        var tracked = await new HttpClient().GetStringAsync($"{app.Servers.Url}/os/{order.TrackingToken}");
+        Assert.Contains($"nº {order.OrderNumber}", tracked);
+    }
 }

@@ -215,4 +215,28 @@ public class ShellTests
         Assert.Empty(page.Results);
         Assert.Equal("Nenhum resultado para \"fone 1 plus\"", page.StatusMessage);
     }
+
+    [Fact]
+    public async Task NewScreenProtectorGroupGetsACodeNoGroupHas()
+    {
+        var app = await RunningApp.GetAsync();
+        var page = await app.ShowPageAsync<ScreenProtectorViewModel>("Películas");
+        await app.OnUi(() => page.ResetToList());
+        string Add(string models)
+        {
+            page.NewGroupCommand.Execute().Subscribe();
+            page.EditModels = models;
+            var code = page.EditCode;
+            page.SaveGroupCommand.Execute().Subscribe();
+            return code;
+        }
+        var (first, second) = await app.OnUi(() => (Add("Zeta X1\nZeta X1 Plus"), Add("Zeta X2\nZeta X2 Plus")));
+
+        // With the first deleted there is one group fewer, and the count alone proposes the second's code.
+        await app.OnUi(() => page.DeleteGroupCommand.Execute(first).ToTask());
+        await app.OnUi(() => page.NewGroupCommand.Execute().ToTask());
+        Assert.DoesNotContain(page.EditCode, await app.OnUi(() => page.Results.Select(r => r.Code).ToList()));
+
+        await app.OnUi(() => { page.CancelEditCommand.Execute().Subscribe(); return page.DeleteGroupCommand.Execute(second).ToTask(); });
+    }
 }
