@@ -277,19 +277,19 @@ namespace PelraLio;
                 {
                     // This exits only while this window is still MainWindow, so a window that has
                     // already been replaced closes without ending the process. Environment.Exit
-                    // skips the normal lifetime shutdown path.
+                    // skips the normal lifetime shutdown path, so its cleanup runs first.
                     if (desktop.MainWindow == mainWindow)
                     {
                         Log.Information("Janela principal fechando, encerrando aplicação");
+                        OnShutdownRequested(desktop, new ShutdownRequestedEventArgs());
                         Environment.Exit(0);
                     }
                 };
 
                 desktop.MainWindow = mainWindow;
                 mainWindow.Show();
-                // The login window is hidden, not closed. Its view model and the LoginSuccess
-                // subscription stay alive.
-                desktop.Windows.FirstOrDefault(w => w is LoginWindow)?.Hide();
+                // The login window is closed, so no hidden window is left behind.
+                desktop.Windows.FirstOrDefault(w => w is LoginWindow)?.Close();
             }
             catch (Exception ex)
             {
@@ -499,6 +499,8 @@ namespace PelraLio;
         catch (Exception ex)
         {
             Log.Error(ex, "Erro ao inicializar base de dados");
+            // Startup does not go on with a database it could not create or patch.
+            throw;
         }
     }
 
@@ -562,28 +564,21 @@ namespace PelraLio;
         }
         finally
         {
-            // CloseAndFlush leaves the logger disabled. Anything logged after an unhandled or
-            // unobserved exception is dropped for the rest of the process.
+            // CloseAndFlush leaves the logger disabled. Anything logged after an unhandled
+            // exception is dropped for the rest of the process.
             Log.CloseAndFlush();
         }
     }
 
     private void OnUnobservedTaskException(object? sender, UnobservedTaskExceptionEventArgs e)
     {
-        try
-        {
-            Log.Fatal(e.Exception, "Task em segundo plano não observada falhou");
-            // Marking the exception observed stops the runtime from escalating it. The process
-            // keeps running, but with logging already closed.
-            e.SetObserved();
-        }
-        finally
-        {
-            Log.CloseAndFlush();
-        }
+        Log.Fatal(e.Exception, "Task em segundo plano não observada falhou");
+        // Marking the exception observed stops the runtime from escalating it. The process
+        // keeps running, and so does its logging.
+        e.SetObserved();
     }
 
-    private void OnShutdownRequested(object? sender, ShutdownRequestedEventArgs e)
+    internal void OnShutdownRequested(object? sender, ShutdownRequestedEventArgs e)
     {
         try
         {

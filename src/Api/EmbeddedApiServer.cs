@@ -49,7 +49,7 @@ public sealed class EmbeddedApiServer : IDisposable
         await _app.StartAsync();
         // Start LAN discovery
         _discovery = new LanDiscoveryService();
-        _discovery.Start(port, () => KeyProvider?.ApiKey ?? string.Empty);
+        _discovery.Start(port);
         Log.Information("[API] Servidor HTTP iniciado em http://0.0.0.0:{Port}", port);
     }
     public async Task StopAsync()

@@ -14,7 +14,6 @@ public sealed class LanDiscoveryService : IDisposable
 
     private CancellationTokenSource? _cts;
     private Task? _broadcastTask;
-    private Func<string> _apiKey = () => string.Empty;
     private readonly ILogger<LanDiscoveryService>? _logger;
 
     public LanDiscoveryService(ILogger<LanDiscoveryService>? logger = null)
@@ -22,10 +21,9 @@ public sealed class LanDiscoveryService : IDisposable
         _logger = logger;
     }
 
-    /// <summary>The key is read on every broadcast, so a regenerated key goes out at once.</summary>
-    public void Start(int apiPort, Func<string> apiKey)
+    /// <summary>The broadcast carries no API key: clients get it from the connection string.</summary>
+    public void Start(int apiPort)
     {
-        _apiKey = apiKey;
         _cts = new CancellationTokenSource();
         _broadcastTask = BroadcastLoopAsync(apiPort, _cts.Token);
     }
@@ -64,8 +62,7 @@ public sealed class LanDiscoveryService : IDisposable
                         app = "PelraLio",
                         version = Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "0.1.1",
                         apiPort,
-                        ip = GetLocalIp(),
-                        key = _apiKey()
+                        ip = GetLocalIp()
                     });
                     var bytes = Encoding.UTF8.GetBytes(payload);
                     await udp.SendAsync(bytes, bytes.Length, endpoint);

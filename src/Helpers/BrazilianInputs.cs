@@ -113,6 +113,17 @@ public static class BrazilianInputs
 
     public static bool IsValidCep(string? value) => DigitsOnly(value).Length == 8;
 
+    /// <summary>
+    /// True when the last dot is a decimal point: no comma and one or two digits after it
+    /// ("230.50"). pt-BR would read that dot as a thousands separator.
+    /// </summary>
+    public static bool HasDecimalDot(string? value)
+    {
+        var text = value?.Trim() ?? string.Empty;
+        var dot = text.LastIndexOf('.');
+        return dot >= 0 && !text.Contains(',') && text.Length - dot - 1 is 1 or 2 && text[(dot + 1)..].All(char.IsDigit);
+    }
+
     /// <summary>Blank is valid (the IMEI is optional); otherwise exactly 15 digits.</summary>
     public static bool IsValidOptionalImei(string? value) =>
         string.IsNullOrWhiteSpace(value) || DigitsOnly(value).Length == 15;

@@ -23,8 +23,9 @@ public sealed class ServiceOrderPdfService
         _logger = logger;
     }
 
-    /// <summary>Gera Termo (cliente) e Ordem (loja). Layout depende do formato de impressão (A4 ou térmica).</summary>
-    public (string TermoPath, string OrdemPath) GenerateBothPdfFiles(ServiceOrder order, IReadOnlyList<string>? photoPaths = null)
+    /// <summary>Gera Termo (cliente) e Ordem (loja). Layout depende do formato de impressão (A4 ou térmica).
+    /// With writeOrdem false only the term is written and the stored order sheet is kept.</summary>
+    public (string TermoPath, string OrdemPath) GenerateBothPdfFiles(ServiceOrder order, IReadOnlyList<string>? photoPaths = null, bool writeOrdem = true)
     {
         EnsureLicense();
 
@@ -42,14 +43,16 @@ public sealed class ServiceOrderPdfService
             // is never zero or negative.
             var widthMm = printConfig.ThermalWidthMm > 0 ? (float)printConfig.ThermalWidthMm : 80f;
             Document.Create(c => c.Page(p => ComposeTermoThermal(p, order, widthMm))).GeneratePdf(termoPath);
-            Document.Create(c => c.Page(p => ComposeOrdemThermal(p, order, widthMm))).GeneratePdf(ordemPath);
+            if (writeOrdem)
+                Document.Create(c => c.Page(p => ComposeOrdemThermal(p, order, widthMm))).GeneratePdf(ordemPath);
         }
         else
         {
             Document.Create(c => c.Page(p => ComposeTermo(p, order))).GeneratePdf(termoPath);
             // Photos are drawn only in the A4 order sheet. The thermal layouts never receive
             // photoPaths.
-            Document.Create(c => c.Page(p => ComposeOrdem(p, order, photoPaths))).GeneratePdf(ordemPath);
+            if (writeOrdem)
+                Document.Create(c => c.Page(p => ComposeOrdem(p, order, photoPaths))).GeneratePdf(ordemPath);
         }
 
         _logger.LogInformation("PDFs OS {N} ({Format}): termo {T}, ordem {O}", order.OrderNumber, printConfig.PaperFormat, termoPath, ordemPath);
@@ -68,8 +71,8 @@ public sealed class ServiceOrderPdfService
 
     public void GenerateAndOpenTermo(ServiceOrder order)
     {
-        // Both files are rewritten here, and the order sheet is regenerated without photos.
-        var (termoPath, _) = GenerateBothPdfFiles(order);
+        // Only the term is rewritten, so an order sheet generated with photos keeps them.
+        var (termoPath, _) = GenerateBothPdfFiles(order, writeOrdem: false);
         OpenWithDefaultApp(termoPath);
     }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using PelraLio.Helpers;
 using PelraLio.Models;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
@@ -50,10 +51,10 @@ public class BudgetItemViewModel : ViewModelBase
             if (string.IsNullOrEmpty(txt)) return 0m;
 
             // Tenta pt-BR primeiro, depois invariant (ponto decimal)
-            if (decimal.TryParse(txt, NumberStyles.Number, PtBr, out var br))
+            if (!BrazilianInputs.HasDecimalDot(txt) && decimal.TryParse(txt, NumberStyles.Number, PtBr, out var br))
                 return br;
-            // Reached only when pt-BR rejects the text; "230,00" and "1.234,56" already parse as
-            // pt-BR, and pt-BR reads "230.50" as 23050, so a dot-decimal value never gets here.
+            // Reached when pt-BR rejects the text or the text has a decimal dot ("230.50");
+            // "230,00" and "1.234,56" already parse as pt-BR.
             if (decimal.TryParse(txt, NumberStyles.Number, CultureInfo.InvariantCulture, out var inv))
                 return inv;
             return 0m;

@@ -160,6 +160,8 @@ namespace PelraLio.ViewModels
                     // A false result from UpdateCustomerAsync is shown as a failure message.
                     // Exceptions from either call go to the catch below.
                     SetStatus(ok ? "Cliente atualizado com sucesso!" : "Falha ao atualizar cliente.", !ok);
+                    // A failed update keeps the form and its edit mode, so the changes are not lost.
+                    if (!ok) return;
                 }
                 else
                 {

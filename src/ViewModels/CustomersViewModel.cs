@@ -370,8 +370,8 @@ public class CustomersViewModel : ViewModelBase, IResettableView
         if (customer == null) return;
         ViewingCustomer = customer;
         SetMode(CustomerViewMode.View);
-        // Started without being awaited; if the user opens another customer first, both loads may
-        // add their orders to the same collection.
+        // Started without being awaited; a load that ends after another customer was opened
+        // leaves the history alone.
         _ = LoadCustomerHistoryAsync(customer.Id);
     }
 
@@ -403,8 +403,12 @@ public class CustomersViewModel : ViewModelBase, IResettableView
         _ = LoadCustomerHistoryAsync(customer.Id);
     }
     
+    // Counts history loads; a load that ends after a later one has started is dropped.
+    private int _historyLoads;
+
     private async Task LoadCustomerHistoryAsync(int customerId)
     {
+        var load = ++_historyLoads;
         // The history is cleared before the service check, so with no service the detail screen
         // shows zero orders and "R$ 0,00" instead of the previous customer's orders.
         CustomerHistory.Clear();
@@ -417,6 +421,7 @@ public class CustomersViewModel : ViewModelBase, IResettableView
         try
         {
             var orders = await _customerService.GetOrdersByCustomerAsync(customerId);
+            if (load != _historyLoads) return;
             foreach (var order in orders)
                 CustomerHistory.Add(order);
 

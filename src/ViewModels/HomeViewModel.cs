@@ -183,7 +183,11 @@ public class HomeViewModel : ViewModelBase
                     PendingBudgetsCount = pending;
                 }
             }
-            catch { PendingBudgetsCount = 0; }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "Erro ao contar orçamentos pendentes");
+                PendingBudgetsCount = 0;
+            }
 
             _logger.LogDebug("Dashboard carregado: {Orders} OS, {Customers} clientes",
                 TotalOrdersCount, CustomerCount);

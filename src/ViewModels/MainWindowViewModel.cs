@@ -185,16 +185,21 @@ public class MainWindowViewModel : ViewModelBase
             var mainVm = _serviceProvider.GetRequiredService<MainWindowViewModel>();
             mainVm.CurrentUser = user;
             var newMain = new MainWindow { DataContext = mainVm };
-            // As App does for the first main window: closing it ends the program, which the hidden
-            // login windows would otherwise keep running.
-            newMain.Closing += (_, _) => { if (desktop.MainWindow == newMain) Environment.Exit(0); };
+            // As App does for the first main window: closing it runs App's shutdown cleanup and
+            // ends the program.
+            newMain.Closing += (_, _) =>
+            {
+                if (desktop.MainWindow != newMain) return;
+                (Application.Current as App)?.OnShutdownRequested(desktop, new ShutdownRequestedEventArgs());
+                Environment.Exit(0);
+            };
             desktop.MainWindow = newMain;
             newMain.Show();
-            loginWindow.Hide();
+            loginWindow.Close();
         };
 
         // Closing the login window while it is still the main window exits the process; after a
-        // successful login MainWindow has moved on and the window is only hidden.
+        // successful login MainWindow has moved on and the window closes alone.
         loginWindow.Closing += (_, _) =>
         {
             if (desktop.MainWindow == loginWindow)

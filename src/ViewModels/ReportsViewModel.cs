@@ -251,9 +251,10 @@ public class ReportsViewModel : ViewModelBase
         {
             StatusMessage = "Gerando PDF…";
             // The report is rebuilt first so the PDF reflects the current date fields rather than
-            // whatever was last shown on screen; an error there is written to StatusMessage and
-            // the PDF is still produced from the fields as they stand.
+            // whatever was last shown on screen; an error there stays in StatusMessage and no PDF
+            // is produced from the stale fields.
             await GenerateReportAsync();
+            if (StatusMessage.StartsWith("Erro")) return null;
 
             EnsureLicense();
 

@@ -574,6 +574,8 @@ public class ServiceOrderEditorViewModel : ViewModelBase
             ServiceDateText = serviceDate.ToString("d", CultureInfo.GetCultureInfo("pt-BR"));
 
             SetStatus(EditingDatabaseId > 0 ? "Alterações guardadas." : "Ordem de serviço salva com sucesso.", false);
+            // A new order keeps its id, so saving it again updates it instead of adding another.
+            EditingDatabaseId = order.Id;
             _logger.LogInformation("OS {N} gravada (Id {Id})", OrderNumber, order.Id);
             return (true, order);
         }
@@ -782,8 +784,8 @@ public class ServiceOrderEditorViewModel : ViewModelBase
             return true;
 
         // pt-BR is tried first, so "150,00" reads as 150.00. The invariant culture is only tried
-        // if that fails.
-        if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.GetCultureInfo("pt-BR"), out total))
+        // if that fails or the text has a decimal dot ("150.50").
+        if (!BrazilianInputs.HasDecimalDot(text) && decimal.TryParse(text, NumberStyles.Number, CultureInfo.GetCultureInfo("pt-BR"), out total))
             return true;
         if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out total))
             return true;

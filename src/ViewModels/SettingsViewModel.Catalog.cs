@@ -6,6 +6,7 @@ using ReactiveUI.Fody.Helpers;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PelraLio.Data;
+using PelraLio.Helpers;
 using PelraLio.Models;
 using PelraLio.Services;
 
@@ -38,7 +39,7 @@ public partial class SettingsViewModel
             CatalogItems.Clear();
             foreach (var item in items) CatalogItems.Add(item);
         }
-        catch { }
+        catch (Exception ex) { CatalogStatus = $"Erro ao carregar catálogo: {ex.Message}"; }
     }
 
     private async Task SaveCatalogItemAsync()
@@ -48,9 +49,9 @@ public partial class SettingsViewModel
 
         decimal price = 0m;
         // The price is read first with pt-BR format ("1.234,56") and then with invariant format
-        // ("1234.56"); if both fail, it stays 0.
-        if (!string.IsNullOrWhiteSpace(CatalogPriceText) &&
-            !decimal.TryParse(CatalogPriceText.Trim(), NumberStyles.Number, CultureInfo.GetCultureInfo("pt-BR"), out price))
+        // ("1234.56"), which a decimal dot goes to at once; if both fail, it stays 0.
+        if (!string.IsNullOrWhiteSpace(CatalogPriceText) && (BrazilianInputs.HasDecimalDot(CatalogPriceText) ||
+            !decimal.TryParse(CatalogPriceText.Trim(), NumberStyles.Number, CultureInfo.GetCultureInfo("pt-BR"), out price)))
             decimal.TryParse(CatalogPriceText.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out price);
 
         try

@@ -546,10 +546,12 @@ InitAccentColors();
 				}
 				else if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
 				{
-						System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+						// The shell's "printto" verb prints the PDF with its registered app on the
+						// named printer.
+						System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(pdfPath)
 						{
-								FileName = "rundll32.exe",
-								Arguments = $"mshtml.dll,PrintHTML \"{pdfPath}\"",
+								Verb = "printto",
+								Arguments = $"\"{printerName}\"",
 								UseShellExecute = true,
 						});
 				}
@@ -693,7 +695,7 @@ InitAccentColors();
             Users.Clear();
             foreach (var user in users) Users.Add(user);
         }
-        catch { }
+        catch (Exception ex) { UserFormStatus = $"Erro ao carregar usuários: {ex.Message}"; UserFormIsError = true; }
     }
 
     private void AddNewUser()
@@ -765,7 +767,8 @@ InitAccentColors();
     private async Task DeleteUserAsync(User? user)
     {
         if (user == null) return;
-        try { var userService = App.ServiceProvider?.GetRequiredService<IUserService>(); if (userService == null) return; await userService.DeleteUserAsync(user.Id); await LoadUsersAsync(); } catch { }
+        try { var userService = App.ServiceProvider?.GetRequiredService<IUserService>(); if (userService == null) return; await userService.DeleteUserAsync(user.Id); await LoadUsersAsync(); }
+        catch (Exception ex) { UserFormStatus = $"Erro ao excluir usuário: {ex.Message}"; UserFormIsError = true; }
     }
 
     private void ResetUserForm()

@@ -106,22 +106,15 @@ public class ApiTests
     }
 
     [Fact]
-    public async Task DiscoveryBroadcastCarriesThePortAndTheCurrentKey()
+    public async Task DiscoveryBroadcastCarriesThePortAndNotTheKey()
     {
         await ConnectAsync();
         using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, LanDiscoveryService.DiscoveryPort));
-        async Task<JsonElement> NextAsync()
-        {
-            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(8));
-            var datagram = await udp.ReceiveAsync(timeout.Token);
-            return JsonDocument.Parse(datagram.Buffer).RootElement;
-        }
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(8));
+        var datagram = JsonDocument.Parse((await udp.ReceiveAsync(timeout.Token)).Buffer).RootElement;
 
-        var first = await NextAsync();
-        Assert.Equal((5123, App.ApiServer!.KeyProvider.ApiKey), (first.GetProperty("apiPort").GetInt32(), first.GetProperty("key").GetString()));
-
-        var fresh = App.ApiServer.KeyProvider.Regenerate();
-        Assert.Equal(fresh, (await NextAsync()).GetProperty("key").GetString());
+        Assert.Equal(5123, datagram.GetProperty("apiPort").GetInt32());
+        Assert.False(datagram.TryGetProperty("key", out _));
     }
 
     [Fact]

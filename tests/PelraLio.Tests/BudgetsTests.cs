@@ -123,6 +123,9 @@ public class BudgetsTests
 
         await app.OnUi(() => vm.RemoveItemCommand.Execute(vm.Items[0]).ToTask());
         Assert.Equal((1, "Película", "R$ 76,50"), await app.OnUi(() => (vm.Items.Count, vm.Items[0].Description, vm.TotalDisplay)));
+
+        await app.OnUi(() => vm.Items[0].UnitPriceText = "25.50");
+        Assert.Equal("R$ 76,50", await app.OnUi(() => vm.TotalDisplay));
     }
 
     [Fact]

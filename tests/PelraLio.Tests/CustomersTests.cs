@@ -101,6 +101,17 @@ public class CustomersTests
         var saved = (await service.GetCustomerByIdAsync(id))!;
         Assert.Equal(("Olinda", created), (saved.City, saved.CreatedAt));
         Assert.NotNull(saved.UpdatedAt);
+
+        // A customer deleted meanwhile is not updated, and the form keeps what was typed.
+        await app.OnUi(() =>
+        {
+            page.EditCustomerCommand.Execute(saved).Subscribe();
+            page.NewCustomer.City = "Recife";
+        });
+        await service.DeleteCustomerAsync(id);
+        await SaveAsync(app, page);
+        Assert.Equal(("Falha ao atualizar cliente.", "Recife", true), await app.OnUi(() =>
+            (page.NewCustomer.ErrorMessage, page.NewCustomer.City, page.NewCustomer.IsEditing)));
     }
 
     [Fact]

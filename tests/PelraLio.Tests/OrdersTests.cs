@@ -77,6 +77,13 @@ public class OrdersTests
         Assert.Contains(opened, o => o == ServiceOrderPdfService.GetOrdemPathForOrderNumber(number));
         Assert.Contains(name, PdfTests.Text(ServiceOrderPdfService.GetOrdemPathForOrderNumber(number)));
         Assert.Contains(opened, o => o.StartsWith("https://wa.me/5511987654321"));
+
+        // Saved twice from the form, a new order stays one order; a total typed with a dot is read as decimal.
+        await app.OnUi(() => page.NewOrderCommand.Execute().ToTask());
+        await app.OnUi(() => { (page.Editor.CustomerName, page.Editor.CustomerPhone, page.Editor.TotalAmountText) = (name + " B", "11987654321", "150.50"); return page.Editor.SaveAsync(); });
+        await app.OnUi(() => page.Editor.SaveAsync());
+        Assert.Equal(150.50m, Assert.Single(await app.Get<IServiceOrderService>().SearchAsync(name + " B")).TotalAmount);
+        await app.OnUi(() => page.BackToListCommand.Execute().ToTask());
     }
 
     [Fact]
@@ -187,24 +194,24 @@ public class OrdersTests
         var order = await AddAsync(app, "Pdf " + Guid.NewGuid().ToString("N")[..8], numberGap: 900);
         var ordem = ServiceOrderPdfService.GetOrdemPathForOrderNumber(order.OrderNumber);
         var termo = ServiceOrderPdfService.GetTermoPathForOrderNumber(order.OrderNumber);
-        async Task<List<string>> Run(Func<Task> act)
+        async Task<List<string>> Run(Func<Task> act, bool ordemToo = true)
         {
             File.Delete(ordem);
             File.Delete(termo);
             var opened = await ShellOpener.CaptureAsync(() => app.OnUi(act));
-            Assert.True(File.Exists(ordem) && File.Exists(termo));
+            Assert.True(File.Exists(termo) && File.Exists(ordem) == ordemToo);
             return opened;
         }
 
         Assert.Equal([ordem], await Run(() => page.OpenOrderPdfCommand.Execute(order).ToTask()));
-        Assert.Equal([termo], await Run(() => page.OpenOrderTermoPdfCommand.Execute(order).ToTask()));
+        Assert.Equal([termo], await Run(() => page.OpenOrderTermoPdfCommand.Execute(order).ToTask(), ordemToo: false));
         Assert.Equal([ordem], await Run(() => page.PrintOrderPdfCommand.Execute(order).ToTask()));
         await Run(() => page.RevealOrderPdfCommand.Execute(order).ToTask());
         Assert.Contains(order.CustomerName, PdfTests.Text(ordem));
 
         await app.OnUi(() => page.EditOrderCommand.Execute(order).ToTask());
         Assert.Equal([ordem], await Run(() => page.FormOpenPdfCommand.Execute().ToTask()));
-        Assert.Equal([termo], await Run(() => page.FormOpenTermoPdfCommand.Execute().ToTask()));
+        Assert.Equal([termo], await Run(() => page.FormOpenTermoPdfCommand.Execute().ToTask(), ordemToo: false));
         Assert.Equal([ordem], await Run(() => page.FormPrintPdfCommand.Execute().ToTask()));
         await Run(() => page.FormRevealPdfCommand.Execute().ToTask());
         await app.OnUi(() => page.BackToListCommand.Execute().ToTask());

@@ -263,8 +263,8 @@ public class SettingsTests
         }
         await app.OnUi(() => ClickRow("Editar"));
         Assert.Equal((name, "1.234,50", 1), await app.OnUi(() => (vm.CatalogName, vm.CatalogPriceText, vm.CatalogTypeIndex)));
-        await app.OnUi(() => { (vm.CatalogName, vm.CatalogActive) = (name + " (usado)", false); return vm.SaveCatalogItemCommand.Execute().ToTask(); });
-        Assert.Equal((name + " (usado)", false), await app.OnUi(() => vm.CatalogItems.Where(i => i.Id == item.Id).Select(i => (i.Name, i.Active)).Single()));
+        await app.OnUi(() => { (vm.CatalogName, vm.CatalogActive, vm.CatalogPriceText) = (name + " (usado)", false, "99.90"); return vm.SaveCatalogItemCommand.Execute().ToTask(); });
+        Assert.Equal((name + " (usado)", false, 99.90m), await app.OnUi(() => vm.CatalogItems.Where(i => i.Id == item.Id).Select(i => (i.Name, i.Active, i.DefaultPrice)).Single()));
 
         await app.OnUi(() => ClickRow("Excluir"));
         await app.UntilAsync(() => vm.CatalogItems.All(i => i.Id != item.Id), "item removido");
