@@ -72,8 +72,6 @@ public class PdfTests
         var full = OrderPdf.GeneratePdfFile(order, [photo, photo]);
         Assert.Contains("http://127.0.0.1:5180/os/tok9200", Text(full));
         Assert.Equal(withoutQr + 3, Images(full));
-        OrderPdf.GenerateAndOpenTermo(order);
-        Assert.Equal(withoutQr + 3, Images(full));
         ServerConfigStore.Save(new ServerConfig());
     }
 
